@@ -149,7 +149,7 @@ namespace MoviePlayer {
             if (!FilePathValid)
                 return;
 
-            mediaElementVideo.Source = new Uri(FilePath);
+            mediaElementVideo.Source = new Uri(Path.GetFullPath(FilePath));
 
             // The media element is put into a paused state right after loading the source, so
             // nothing plays until MP_Start.
