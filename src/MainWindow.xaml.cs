@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Linq;
+using System.Globalization;
 using System.Net.Sockets;
 
 namespace MoviePlayer {
@@ -91,15 +92,21 @@ namespace MoviePlayer {
                             // rejected before any parsing.
                             if (fields.Length >= 1 && fields.Length <= 3) {
                                 if (AreNumbers(fields)) {
+                                    // The point is the decimal separator whatever the system's
+                                    // culture.
                                     bool isValid =
-                                        double.TryParse(fields[fields.Length - 1], out seconds);
+                                        double.TryParse(fields[fields.Length - 1], NumberStyles.Float,
+                                                        CultureInfo.InvariantCulture, out seconds);
 
                                     if (fields.Length == 2) {
-                                        isValid = isValid && double.TryParse(fields[0], out minutes);
+                                        isValid = isValid && double.TryParse(fields[0], NumberStyles.Float,
+                                                                             CultureInfo.InvariantCulture, out minutes);
                                     }
                                     else if (fields.Length == 3) {
-                                        isValid = isValid && double.TryParse(fields[0], out hours);
-                                        isValid = isValid && double.TryParse(fields[1], out minutes);
+                                        isValid = isValid && double.TryParse(fields[0], NumberStyles.Float,
+                                                                             CultureInfo.InvariantCulture, out hours);
+                                        isValid = isValid && double.TryParse(fields[1], NumberStyles.Float,
+                                                                             CultureInfo.InvariantCulture, out minutes);
                                     }
 
                                     if (isValid) {

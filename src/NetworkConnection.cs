@@ -14,8 +14,15 @@ namespace MoviePlayer {
     public class NetworkConnection {
         public Label OutputLabel { get; set; }
 
+        /// <summary>
+        /// Connected changes only on a failed read or write, so a controller that has closed is
+        /// found by a socket that polls readable with nothing to read.
+        /// </summary>
         public bool IsConnection {
-            get { return TcpClient.Connected; }
+            get {
+                return TcpClient.Connected &&
+                       !(TcpClient.Client.Poll(0, SelectMode.SelectRead) && TcpClient.Available == 0);
+            }
         }
 
         public bool IsMessage {
@@ -85,6 +92,11 @@ namespace MoviePlayer {
             try {
                 ConnectTime = DateTime.Now;
 
+                // A client that has failed or lost its connection can't connect again, so each
+                // attempt takes a new one.
+                TcpClient.Close();
+                TcpClient = new TcpClient();
+
                 // Connect blocks the UI thread until it succeeds or fails.
                 TcpClient.Connect(LocalAddress, LocalPort);
 
@@ -107,8 +119,11 @@ namespace MoviePlayer {
         }
 
         public void CloseConnection() {
-            if (TcpClient.Connected) {
-                TcpClient.Close();
+            TcpClient.Close();
+
+            if (TcpServer != null) {
+                TcpServer.Close();
+                TcpServer = null;
             }
 
             if (TcpListener != null) {
@@ -258,10 +273,17 @@ namespace MoviePlayer {
         }
 
         protected void ProcessClient() {
-            if (TcpClient.Available == 0)
-                return;
+            try {
+                if (TcpClient.Available == 0)
+                    return;
 
-            ClientMessage += ReadClientData(TcpClient);
+                ClientMessage += ReadClientData(TcpClient);
+            }
+            catch (Exception ex) {
+                // A reset makes the read throw and leaves the client disconnected, so Process
+                // connects again.
+                SetConnectionText(ex.Message);
+            }
         }
 
         protected void ProcessServer(TcpClient client) {

@@ -34,6 +34,17 @@ namespace MoviePlayer.Tests {
                     Write(player, "Time 1:30<$End><$Begin>MP_Start<$End><$End><$Begin>MP_Stop<$End><$Begin><$End>");
                     Assert.Equal(new[] {"MP_SetTime 1:30", "MP_Start", "MP_Stop"}, Receive(connection));
                 }
+
+                // The controller has gone. The player notices and connects again, 4 s after its
+                // last attempt.
+                Thread.Sleep(4000);
+                connection.Process();
+                Assert.True(listener.Pending());
+
+                using (TcpClient player = listener.AcceptTcpClient()) {
+                    Write(player, "<$Begin>MP_Reset<$End>");
+                    Assert.Equal(new[] {"MP_Reset"}, Receive(connection));
+                }
             }
             finally {
                 connection.CloseConnection();
@@ -53,6 +64,11 @@ namespace MoviePlayer.Tests {
 
                 Send(player, "MP_SetTime -5");
                 Assert.Equal("INVALID time numbers -5", Text(window, "labelDebug"));
+
+                // The point stays the decimal separator where the culture uses a comma.
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Send(player, "MP_SetTime 1:30.5");
+                Assert.Contains("current 00:01:30.50", Text(window, "labelTimeDebug"));
             });
         }
 
