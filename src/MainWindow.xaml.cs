@@ -207,7 +207,7 @@ namespace MoviePlayer {
         /// rounded.
         /// </summary>
         protected string TimeToString(double timeInMsec) {
-            int msec = (int) (((timeInMsec / 1000.0) - (Math.Floor(timeInMsec / 1000.0))) * 100.0);
+            int hundredths = (int) (((timeInMsec / 1000.0) - (Math.Floor(timeInMsec / 1000.0))) * 100.0);
             int secs = (int) (timeInMsec / 1000.0);
             int mins = secs / 60;
             int hour = mins / 60;
@@ -215,7 +215,7 @@ namespace MoviePlayer {
             secs = secs % 60;
             mins = mins % 60;
 
-            return hour.ToString("00") + ":" + mins.ToString("00") + ":" + secs.ToString("00") + "." + msec.ToString("00");
+            return hour.ToString("00") + ":" + mins.ToString("00") + ":" + secs.ToString("00") + "." + hundredths.ToString("00");
         }
 
         protected string CommandsToString() {
