@@ -227,7 +227,7 @@ namespace MoviePlayer {
 
                     int startIndex = BeginString.Length;
 
-                    // For example, "<$Begin>MP_Start<$End>" gives a length of 22 − 0 − 8 = 8,
+                    // For example, "<$Begin>MP_Start<$End>" gives a length of 16 − 0 − 8 = 8,
                     // which is "MP_Start".
                     string newMessage = message.Substring(startIndex, endIndex - beginIndex - startIndex);
 
