@@ -70,9 +70,7 @@ namespace MoviePlayer {
             // Drains every complete message that has been queued so far. Each message is a command
             // word, optionally followed by space-separated arguments.
             while (NetworkConnection.ReadMessage(out readMessage)) {
-                char[] delimChars = {' '};
-
-                string[] messages = readMessage.Split(delimChars);
+                string[] messages = readMessage.Split(' ');
 
                 if (messages.Length >= 1) {
                     if (messages[0].CompareTo("MP_SetTime") == 0) {
