@@ -70,16 +70,16 @@ namespace MoviePlayer {
             // Drains every complete message that has been queued so far. Each message is a command
             // word, optionally followed by space-separated arguments.
             while (NetworkConnection.ReadMessage(out readMessage)) {
-                string[] messages = readMessage.Split(' ');
+                string[] words = readMessage.Split(' ');
 
-                if (messages.Length >= 1) {
-                    if (messages[0].CompareTo("MP_SetTime") == 0) {
-                        if (messages.Length > 1) {
+                if (words.Length >= 1) {
+                    if (words[0].CompareTo("MP_SetTime") == 0) {
+                        if (words.Length > 1) {
                             // The time argument can be seconds, minutes:seconds or
                             // hours:minutes:seconds, counted from the right. For example, "1:30"
                             // is 90 s and "1:02:03.5" is 3723.5 s. Empty fields are dropped, so
                             // "1::30" reads the same as "1:30".
-                            string[] fields = messages[1].Split(
+                            string[] fields = words[1].Split(
                                 new char[] {':'}, StringSplitOptions.RemoveEmptyEntries);
 
                             double hours = 0;
@@ -122,39 +122,39 @@ namespace MoviePlayer {
                                     }
                                 }
                                 else {
-                                    labelDebug.Content = "INVALID time numbers " + messages[1];
+                                    labelDebug.Content = "INVALID time numbers " + words[1];
                                 }
                             }
                             else {
-                                labelDebug.Content = "INVALID values " + messages[1];
+                                labelDebug.Content = "INVALID values " + words[1];
                             }
                         }
                     }
-                    else if (messages[0].CompareTo("MP_Debug") == 0) {
+                    else if (words[0].CompareTo("MP_Debug") == 0) {
                         labelDebug          .Visibility = Visibility.Visible;
                         labelTimeDebug      .Visibility = Visibility.Visible;
                         labelCommandDebug   .Visibility = Visibility.Visible;
                     }
-                    else if (messages[0].CompareTo("MP_Start") == 0) {
+                    else if (words[0].CompareTo("MP_Start") == 0) {
                         StartVideo();
                     }
-                    else if (messages[0].CompareTo("MP_Stop") == 0) {
+                    else if (words[0].CompareTo("MP_Stop") == 0) {
                         StopVideo();
                     }
-                    else if (messages[0].CompareTo("MP_Reset") == 0) {
+                    else if (words[0].CompareTo("MP_Reset") == 0) {
                         ResetVideo();
                     }
-                    else if (messages[0].CompareTo("MP_SetFilePath") == 0) {
+                    else if (words[0].CompareTo("MP_SetFilePath") == 0) {
                         // A path may contain spaces. The split pieces are rejoined with single
                         // spaces, so runs of spaces in the original path collapse into one.
-                        if (messages.Length > 1) {
+                        if (words.Length > 1) {
                             string filePath = "";
 
-                            for (int i = 1; i < messages.Length; ++i) {
+                            for (int i = 1; i < words.Length; ++i) {
                                 if (filePath.Length > 0)
                                     filePath += " ";
 
-                                filePath += messages[i];
+                                filePath += words[i];
                             }
 
                             SetFilePath(filePath);
@@ -164,7 +164,7 @@ namespace MoviePlayer {
                         }
                     }
                     else {
-                        labelDebug.Content = "UNKNOWN COMMAND " + messages[0];
+                        labelDebug.Content = "UNKNOWN COMMAND " + words[0];
                     }
                 }
             }
