@@ -16,11 +16,11 @@ namespace MoviePlayer {
         /// <summary>
         /// Position set by MP_SetTime. A reset returns CurrentMsecTime to this value.
         /// </summary>
-        protected double StartMsecTime = 0.0f;
+        protected double StartMsecTime = 0.0;
         /// <summary>
         /// The playback clock in milliseconds, advanced by UpdateVideo from wall time.
         /// </summary>
-        protected double CurrentMsecTime = 0.0f;
+        protected double CurrentMsecTime = 0.0;
 
         protected MediaTimeline MediaTimeline = new MediaTimeline();
 
